@@ -1,0 +1,38 @@
+using System;
+
+namespace ixvobex {
+
+	/// <summary>
+	/// Исключение связанное БД, ошибка выполнения запроса.
+	/// </summary>
+	class TelretiaDbQueryException : TelretiaDbException {
+		/// <summary>
+		/// The base constructor already marks the database off; the messages set below replace the
+		/// ones built from ex.Message.
+		/// </summary>
+		public TelretiaDbQueryException( string q_str, PsDb db, System.Exception ex ) :
+		base ( true, ex.Message, "" ) {
+			
+			//получим код ошибки
+			string err_str = "";
+			
+				err_str = sql_utils.get_err_string_by_exc( ex );
+				// An empty code string means no error code was extracted, so the detailed message
+				// leaves out the code line.
+				if( err_str != "" ) {
+					short_message = "Ошибка выполнения sql запроса: " + err_str;
+					long_message  = "Ошибка выполнения sql запроса:\r\n" +
+									"    Код ошибки: "  +  err_str + "\r\n"  + 
+									"    Текст исключения: " + ex.Message + "\r\n" +
+									"     Текст запроса: "    + q_str ;
+				}
+				else {
+					short_message = "Ошибка выполнения sql запроса...";
+					long_message  = "Ошибка выполнения sql запроса:\r\n" +
+									"     Текст исключения: " + ex.Message + "\r\n" +
+									"     Текст запроса: "    + q_str ;
+				}	
+			flush();
+		}
+	}
+}

@@ -1,0 +1,52 @@
+using System.Threading;
+using System.Diagnostics;
+using System.Runtime.Remoting.Lifetime;
+using System.ServiceProcess;
+using System.Timers;
+
+namespace quaritix
+{
+  /// <summary>
+  /// Test worker that writes a numbered event-log entry once a second for 50 seconds and then stops
+  /// the service.
+  /// </summary>
+  public class TestSrvThread
+  {
+    private System.Diagnostics.EventLog e_log = new System.Diagnostics.EventLog();
+    public ServiceRColl pServiceEntry;
+    public bool to_stop;
+    public void start()
+    {
+      to_stop = false;
+      Thread loopThread;
+      // Foreground thread, so it keeps the process alive until it returns.
+      loopThread = new Thread(th_main);
+      loopThread.Start();
+    }
+    public void th_main()
+    {
+      // Creating an event source needs administrative rights; later runs skip this when the source
+      // exists.
+      if (!EventLog.SourceExists("RCollector"))
+      {
+        EventLog.CreateEventSource("RCollector", "ServiceLog");
+      }
+      e_log.Source = "RCollector";
+      int i;
+      for (i = 0; i < 50; i++)
+      {
+        e_log.WriteEntry("сервис работает " + i.ToString());
+        System.Threading.Thread.Sleep(1000);
+        // The flag is read once per second, so a stop request can take up to about one second to
+        // take effect.
+        if (to_stop)
+        {
+          return;
+        }
+      }
+      // Reached only after all 50 iterations; pServiceEntry must be set by then.
+      pServiceEntry.Stop();
+    }
+
+  }
+}
