@@ -152,7 +152,7 @@ namespace AgentCore
             if (days > 0)
             {
                 // debug лог (только скользящие файлы)
-                LogManager.Configuration.AddRule(LogLevel.Debug, LogLevel.Fatal, new FileTarget
+                LogManager.Configuration.AddRule(new LoggingRule("*", LogLevel.Debug, LogLevel.Fatal, new FileTarget
                 {
                     Name = "debugLog",
                     FileName = _baseLogName + "_debug.log",
@@ -163,12 +163,11 @@ namespace AgentCore
                     ArchiveNumbering = ArchiveNumberingMode.Date,
                     ArchiveEvery = FileArchivePeriod.Day,
                     ArchiveDateFormat = "yyyyMMdd"
-                }, "*");
+                }) { RuleName = "debugLog" });
             }
             else
             {
-                // Removes by the name the rule was added under, taken from the target name
-                // "debugLog".
+                // Removes by the name the rule was added under above, "debugLog".
                 LogManager.Configuration.RemoveRuleByName("debugLog");
             }
 

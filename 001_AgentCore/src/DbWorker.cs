@@ -11,12 +11,6 @@ using Npgsql;
 namespace AgentCore
 {
 	/// <summary>
-	/// Signature of the work handed to DbCaller.Process; the argument is the caller that owns the
-	/// connection for that unit of work.
-	/// </summary>
-	public delegate void RunDbCall(DbCaller call);
-
-	/// <summary>
 	/// Набор функций для работы с БД
 	/// </summary>
 	public static class DbWorker
@@ -1740,7 +1734,7 @@ namespace AgentCore
 			// are left as they are.
 			var sqlStr = $"UPDATE tr_requests SET state = {(int)RequestState.Stopped}, date_upd = now()" +
 				         $" WHERE state IN ({(int)RequestState.Pending},{(int)RequestState.Processing})" +
-				         $" AND tr_type IN ({(int)RequestType.UpdateMatatusConfig},{(int)RequestType.UpdatePortalConfig})";
+				         $" AND tr_type = {(int)RequestType.UpdatePortalConfig}";
 			using var cmd = dbCaller.Command(sqlStr);
 			cmd.ExecuteNonQuery();
 		}
@@ -2264,7 +2258,7 @@ namespace AgentCore
 		/// </summary>
 		static void SaveCheckupFilter(DbCaller dbCaller, CheckupFilter filter)
 		{
-			var sqlStr = "INSERT INTO tr_checkup (tr_node_id, sqlFilter, active, name) " +
+			var sqlStr = "INSERT INTO tr_checkup (tr_node_id, filter, active, name) " +
 					 "VALUES (@trNodeId, @sqlFilter, @active, @name)";
 
 			using (var cmd = dbCaller.Command(sqlStr))

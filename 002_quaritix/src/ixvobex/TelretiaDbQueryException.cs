@@ -1,4 +1,5 @@
 using System;
+using PsDb = AgentCore.DbCaller;
 
 namespace ixvobex {
 

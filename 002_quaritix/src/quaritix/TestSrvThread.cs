@@ -4,6 +4,8 @@ using System.Runtime.Remoting.Lifetime;
 using System.ServiceProcess;
 using System.Timers;
 
+using ixvobex;
+
 namespace quaritix
 {
   /// <summary>
@@ -41,10 +43,13 @@ namespace quaritix
         // take effect.
         if (to_stop)
         {
+          TrGlobal.is_worker_ended = true;
           return;
         }
       }
-      // Reached only after all 50 iterations; pServiceEntry must be set by then.
+      // Reached only after all 50 iterations; pServiceEntry must be set by then. Marked ended
+      // first, so the OnStop that Stop runs does not wait on this thread.
+      TrGlobal.is_worker_ended = true;
       pServiceEntry.Stop();
     }
 
