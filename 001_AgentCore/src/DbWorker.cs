@@ -2277,6 +2277,8 @@ namespace AgentCore
 		static List<CheckupFilter> GetCheckupFilters(DbCaller dbCaller)
 		{
 			List<CheckupFilter> filtersList = new List<CheckupFilter>();
+			// Error events are saved once the reader is closed: the connection runs one command at a time.
+			var errEvents = new List<KeyValuePair<string, string>>();
 
 			// Only active filters are read.
 			var sqlStr = "SELECT id, tr_node_id, filter, active FROM tr_checkup WHERE active = true";
@@ -2304,7 +2306,7 @@ namespace AgentCore
 						var errDesc = $"Неверный формат фильтра запроса сообщений [id={reader.GetInt32(0)}], " +
 								$"фильтр: '{s}', ({result})";
 						AnLogger.Error(false, errDesc);
-						SaveEvent(dbCaller, trNodeId, errDesc, EventType.Error, null, null, null);
+						errEvents.Add(new KeyValuePair<string, string>(trNodeId, errDesc));
 						continue; 
 					} 
 					
@@ -2314,6 +2316,8 @@ namespace AgentCore
 					filtersList.Add(filter);
 				}
 			}
+			foreach (var errEvent in errEvents)
+				SaveEvent(dbCaller, errEvent.Key, errEvent.Value, EventType.Error, null, null, null);
 			return filtersList;
 		}
 
