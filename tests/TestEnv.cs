@@ -93,7 +93,7 @@ static class TestEnv
 	public static List<EventLogEntry> EventEntries(string log, DateTime since)
 	{
 		using var eventLog = new EventLog(log);
-		return eventLog.Entries.Cast<EventLogEntry>().Where(e => e.TimeGenerated >= since.AddSeconds(-1)).ToList();
+		return eventLog.Entries.Cast<EventLogEntry>().Where(e => e.TimeGenerated >= since).ToList();
 	}
 
 	public static void WaitFor(Func<bool> condition, int seconds)
