@@ -11,7 +11,8 @@ trap pg_stop EXIT
 export MONO_EVENTLOG_TYPE="local:$(mktemp -d /tmp/agent-eventlog.XXXXXX)"
 results=$(mktemp /tmp/agent-tests.XXXXXX.xml)
 rc=0
-mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
+mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
   tests/bin/Debug/net48/Tests.dll -noshadow -xml "$results" "$@" || rc=$?
 total=$(grep -o 'total="[0-9]*"' "$results" | head -1 | grep -o '[0-9]*' || echo 0)
 failed=$(grep -o 'failed="[0-9]*"' "$results" | head -1 | grep -o '[0-9]*' || echo 0)

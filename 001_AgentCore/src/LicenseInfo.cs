@@ -1,3 +1,5 @@
+// Stand-in for the licence server's answer: the server is not reached from here, so a licence is
+// never confirmed; the info tells only whether a key is given.
 namespace AgentCore
 {
     /// <summary>
