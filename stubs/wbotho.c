@@ -222,16 +222,12 @@ int ExtractKey(const char *base_dir, const char *open_key, unsigned char *pub_ke
     return E_OK;
 }
 
-static void make_sign(unsigned char *sign, const unsigned char *data, size_t len, const char *abonent)
+/* Signs file_in for the abonent (ID_LEN chars, or NUL-ended): the signature record is a magic,
+ * the id and a hash of the data. file_out gets the data and the record, or the record alone. */
+static int sign_file(const char *file_in, const char *file_out, const char *abonent, int with_data)
 {
-    memcpy(sign, "WBSG", 4);
-    memset(sign + 4, 0, ID_LEN);
-    memcpy(sign + 4, abonent, strnlen(abonent, ID_LEN));
-    put32(sign + 4 + ID_LEN, fnv1a(data, len, 2166136261u));
-}
-
-static int sign(const char *file_in, const char *abonent, unsigned char *sign_rec, unsigned char **data, size_t *len)
-{
+    unsigned char rec[SIGN_SIZE], *data;
+    size_t len;
     if (!sign_inited)
         return E_INIT;
     if (abonent == NULL)
@@ -241,35 +237,27 @@ static int sign(const char *file_in, const char *abonent, unsigned char *sign_re
     memcpy(id, abonent, strnlen(abonent, ID_LEN));
     if (key_slot(id) < 0)
         return E_NO_KEY;
-    int rc = read_file(file_in, data, len);
-    if (rc == E_OK)
-        make_sign(sign_rec, *data, *len, id);
+    int rc = read_file(file_in, &data, &len);
+    if (rc != E_OK)
+        return rc;
+    memcpy(rec, "WBSG", 4);
+    memcpy(rec + 4, id, ID_LEN);
+    put32(rec + 4 + ID_LEN, fnv1a(data, len, 2166136261u));
+    rc = write_file(file_out, data, with_data ? len : 0, rec, SIGN_SIZE);
+    free(data);
     return rc;
 }
 
-/* Writes file_in with the abonent's signature appended; abonent is ID_LEN chars, or NUL-ended. */
+/* Writes file_in with the abonent's signature appended. */
 int SignFile(const char *file_in, const char *file_out, const char *abonent)
 {
-    unsigned char rec[SIGN_SIZE], *data;
-    size_t len;
-    int rc = sign(file_in, abonent, rec, &data, &len);
-    if (rc != E_OK)
-        return rc;
-    rc = write_file(file_out, data, len, rec, SIGN_SIZE);
-    free(data);
-    return rc;
+    return sign_file(file_in, file_out, abonent, 1);
 }
 
 /* Writes the abonent's signature of file_in alone to file_out. */
 int SignFileSeparate(const char *file_in, const char *abonent, const char *file_out)
 {
-    unsigned char rec[SIGN_SIZE], *data;
-    size_t len;
-    int rc = sign(file_in, abonent, rec, &data, &len);
-    if (rc != E_OK)
-        return rc;
-    free(data);
-    return write_file(file_out, rec, SIGN_SIZE, NULL, 0);
+    return sign_file(file_in, file_out, abonent, 0);
 }
 
 /* Removes the last count signatures; E_NO_SIGN when the file has fewer. */
