@@ -36,7 +36,6 @@ enum {
 };
 
 static int crypto_inited, sign_inited;
-static char crypto_secret[4096], crypto_base[4096], sign_secret[4096], sign_base[4096];
 static char keys[MAX_KEYS][ID_LEN + 1];
 
 static int is_dir(const char *path)
@@ -139,24 +138,23 @@ static int write_file(const char *path, const unsigned char *a, size_t alen, con
     return E_OK;
 }
 
-static int init(char *secret, char *base, int *flag, const char *path_secret, const char *path_base)
+/* Both folders must exist; the operations then only need the init to have been done. */
+static int init(int *flag, const char *path_secret, const char *path_base)
 {
     if (!is_dir(path_secret) || !is_dir(path_base))
         return E_INIT;
-    snprintf(secret, 4096, "%s", path_secret);
-    snprintf(base, 4096, "%s", path_base);
     *flag = 1;
     return E_OK;
 }
 
 int CryptoInit(const char *path_secret, const char *path_base)
 {
-    return init(crypto_secret, crypto_base, &crypto_inited, path_secret, path_base);
+    return init(&crypto_inited, path_secret, path_base);
 }
 
 int SignInit(const char *path_secret, const char *path_base)
 {
-    return init(sign_secret, sign_base, &sign_inited, path_secret, path_base);
+    return init(&sign_inited, path_secret, path_base);
 }
 
 int CryptoDone(void)
