@@ -117,6 +117,38 @@ public class MessageDbTests
 	}
 
 	[Fact]
+	public void ChainIsWholeFromAMiddleMessage()
+	{
+		string node = TestEnv.SavedNode().NodeId;
+		Message request = Saved(NewMessage(node, false));
+		Message reply = Saved(NewMessage(node, true, request.Id));
+		Message answer = Saved(NewMessage(node, false, reply.Id));
+		Message last = Saved(NewMessage(node, true, answer.Id));
+
+		var expected = new[] { request.Id, reply.Id, answer.Id, last.Id }.OrderBy(i => i);
+		Assert.Equal(expected, DbWorker.GetCorrelatedMessages(reply, false, out Result result).Select(m => m.Id).OrderBy(i => i));
+	}
+
+	[Fact]
+	public void ReplySavedBeforeItsParentIsLinkedOnceTheParentIsSaved()
+	{
+		string node = TestEnv.SavedNode().NodeId;
+		Message request = NewMessage(node, false);
+		Message reply = Saved(NewMessage(node, true, request.Id));
+		Saved(request);
+
+		object linked = null;
+		new DbCaller().Process(out Result result, db =>
+		{
+			using var cmd = db.Command("SELECT correlation_msg_id FROM tr_msg_in WHERE id = @id");
+			cmd.Parameters.AddWithValue("id", reply.DbId);
+			linked = cmd.ExecuteScalar();
+		});
+		Assert.True(result.IsOk, result.ToString());
+		Assert.Equal<object>(request.DbId, linked);
+	}
+
+	[Fact]
 	public void DeletesByListAndByPeriodQueuingFileDeletion()
 	{
 		string node = TestEnv.SavedNode().NodeId;

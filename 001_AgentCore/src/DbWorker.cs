@@ -1396,8 +1396,9 @@ namespace AgentCore
                 root = parentMsg;
             }
 
-            // Descendants are collected from the topmost message reached.
-            GetChildMessages(dbCaller, root, msgs);
+            // Descendants are collected from each message of the walk up: the given one, its parents and the topmost.
+            foreach (var walked in msgs.ToArray())
+                GetChildMessages(dbCaller, walked, msgs);
 
             if (getFilesInfo)
             {
@@ -1685,13 +1686,13 @@ namespace AgentCore
 			{ 
 				// Rows in the opposite table that name this message as correlation parent are
 				// linked back to its DbId. This covers replies saved before it.
-				if (!string.IsNullOrWhiteSpace(message.CorrelationId))
+				if (!string.IsNullOrWhiteSpace(message.Id))
 				{
 					sqlStr = "UPDATE " + MsgTabName(!messageIn) + 
 						     " SET correlation_msg_id = @id WHERE correlation_msg_guid = @guid"; 
 					using var cmd = dbCaller.Command(sqlStr);
 					cmd.Parameters.AddWithNullableValue("id", message.DbId);
-					cmd.Parameters.AddWithNullableValue("guid", message.CorrelationId);
+					cmd.Parameters.AddWithNullableValue("guid", message.Id);
 					cmd.ExecuteNonQuery();
 				}
 			}
