@@ -28,6 +28,7 @@
 #define PUB_KEY_SIZE ((8 + 292) + 10)
 #define MAX_KEYS 16
 #define SIGN_SIZE (4 + ID_LEN + 4)
+#define FNV_BASIS 2166136261u
 
 enum {
     E_OK = 0, E_MEMORY = 1, E_NO_KEY = 6, E_PARAM = 7, E_INIT = 8, E_OPEN_IN = 21, E_OPEN_OUT = 22,
@@ -73,7 +74,7 @@ static uint32_t pair_hash(const char *from, const char *to)
     char a[ID_LEN + 1], b[ID_LEN + 1];
     copy_id(a, from);
     copy_id(b, to);
-    return fnv1a((const unsigned char *)b, ID_LEN, fnv1a((const unsigned char *)a, ID_LEN, 2166136261u));
+    return fnv1a((const unsigned char *)b, ID_LEN, fnv1a((const unsigned char *)a, ID_LEN, FNV_BASIS));
 }
 
 static void put32(unsigned char *p, uint32_t v)
@@ -231,8 +232,7 @@ static int sign_file(const char *file_in, const char *file_out, const char *abon
     if (abonent == NULL)
         return E_PARAM;
     char id[ID_LEN + 1];
-    memset(id, 0, sizeof id);
-    memcpy(id, abonent, strnlen(abonent, ID_LEN));
+    copy_id(id, abonent);
     if (key_slot(id) < 0)
         return E_NO_KEY;
     int rc = read_file(file_in, &data, &len);
@@ -240,7 +240,7 @@ static int sign_file(const char *file_in, const char *file_out, const char *abon
         return rc;
     memcpy(rec, "WBSG", 4);
     memcpy(rec + 4, id, ID_LEN);
-    put32(rec + 4 + ID_LEN, fnv1a(data, len, 2166136261u));
+    put32(rec + 4 + ID_LEN, fnv1a(data, len, FNV_BASIS));
     rc = write_file(file_out, data, with_data ? len : 0, rec, SIGN_SIZE);
     free(data);
     return rc;
@@ -313,7 +313,7 @@ static int encrypt(const char *file_in, const char *file_out, const char *sender
         put32(p + ID_LEN, seed ^ pair_hash(sender, to));
     }
     put32(p, (uint32_t)len);
-    put32(p + 4, fnv1a(data, len, 2166136261u));
+    put32(p + 4, fnv1a(data, len, FNV_BASIS));
     xor_stream(data, len, seed);
     rc = write_file(file_out, head, head_len, data, len);
     free(head);
@@ -417,7 +417,7 @@ int DeCryptFileEx(const char *file_in, const char *file_out, const char *to, con
         return E_HASH;
     }
     xor_stream(p, content_len, seed);
-    if (fnv1a(p, content_len, 2166136261u) != hash) {
+    if (fnv1a(p, content_len, FNV_BASIS) != hash) {
         free(data);
         return E_HASH;
     }
