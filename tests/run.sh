@@ -14,10 +14,9 @@ rc=0
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
 mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
   tests/bin/Debug/net48/Tests.dll -noshadow -xml "$results" "$@" || rc=$?
-total=$(grep -o 'total="[0-9]*"' "$results" | head -1 | grep -o '[0-9]*' || echo 0)
-failed=$(grep -o 'failed="[0-9]*"' "$results" | head -1 | grep -o '[0-9]*' || echo 0)
-skipped=$(grep -o 'skipped="[0-9]*"' "$results" | head -1 | grep -o '[0-9]*' || echo 0)
-errors=$(grep -o 'errors="[0-9]*"' "$results" | head -1 | grep -o '[0-9]*' || echo 0)
+# The first count of that name in the results, 0 when there is none.
+count() { grep -o "$1=\"[0-9]*\"" "$results" | head -1 | grep -o '[0-9]*' || echo 0; }
+total=$(count total) failed=$(count failed) skipped=$(count skipped) errors=$(count errors)
 echo "$((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"
 [ "$total" -gt 0 ] || rc=1
 exit $rc
