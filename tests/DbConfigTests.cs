@@ -33,7 +33,7 @@ public class DbConfigTests
 
 	[Theory]
 	[InlineData("", "u", "p", "d", false)]
-	[InlineData("host:123", "u", "p", "d", false)]
+	[InlineData("host:123456", "u", "p", "d", false)]
 	[InlineData("host:5432:1", "u", "p", "d", false)]
 	[InlineData("host:5432", "", "p", "d", false)]
 	[InlineData("host:5432", "u", "p", "", false)]

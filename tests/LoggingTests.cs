@@ -19,6 +19,7 @@ public class LoggingTests
 		AnLogger.Error("error " + mark);
 		AnLogger.Debug("debug before " + mark);
 		AnLogger.SwitchDebug(3);
+		AnLogger.SwitchDebug(3);
 		AnLogger.Debug("debug on " + mark);
 		AnLogger.SwitchDebug(0);
 		AnLogger.Debug("debug after " + mark);
@@ -32,7 +33,7 @@ public class LoggingTests
 		Assert.Contains("|ERROR| error " + mark, main);
 		Assert.Contains("error " + mark, errors);
 		Assert.DoesNotContain("info " + mark, errors);
-		Assert.Contains("debug on " + mark, debug);
+		Assert.Single(debug.Split('\n'), line => line.Contains("debug on " + mark));
 		Assert.DoesNotContain("debug before " + mark, debug);
 		Assert.DoesNotContain("debug after " + mark, debug);
 		Assert.DoesNotContain("debug", main);

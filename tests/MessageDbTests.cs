@@ -31,6 +31,20 @@ public class MessageDbTests
 		return message;
 	}
 
+	/// <summary>The one value a query with the parameter @id gives.</summary>
+	private static object Scalar(string sql, int id)
+	{
+		object value = null;
+		new DbCaller().Process(out Result result, db =>
+		{
+			using var cmd = db.Command(sql);
+			cmd.Parameters.AddWithValue("id", id);
+			value = cmd.ExecuteScalar();
+		});
+		Assert.True(result.IsOk, result.ToString());
+		return value;
+	}
+
 	[Fact]
 	public void SavesInboxWithFilesAndOutboxWithReceiptsAndReadsThemBack()
 	{
@@ -76,6 +90,21 @@ public class MessageDbTests
 		outbox.UpdatedDate = received.AddHours(1);
 		Assert.Equal(1, DbWorker.SaveMessageReceipt(outbox, false, out result));
 		Assert.Equal(2, DbWorker.GetMessage(outbox.Id, false, out result).Receipts.Length);
+	}
+
+	[Fact]
+	public void SavingAgainWithPartOfTheFilesLoadedKeepsOneRowAFile()
+	{
+		Message inbox = NewMessage(TestEnv.SavedNode().NodeId, true);
+		inbox.Files = new[] { 3, 4, 5 }.Select(size => new Files { Id = Guid.NewGuid().ToString(), Name = size + ".xml", Size = size, NameFull = NewFile(size) }).ToArray();
+		inbox.Files[0].HasData = true;
+		inbox.FilesLoaded = 1;
+		Saved(inbox);
+		inbox.Files[1].HasData = true;
+		inbox.FilesLoaded = 2;
+		Saved(inbox);
+
+		Assert.Equal<object>(2L, Scalar("SELECT count(*) FROM tr_msg_in_files WHERE msg_id = @id", inbox.DbId));
 	}
 
 	[Fact]
@@ -137,15 +166,7 @@ public class MessageDbTests
 		Message reply = Saved(NewMessage(node, true, request.Id));
 		Saved(request);
 
-		object linked = null;
-		new DbCaller().Process(out Result result, db =>
-		{
-			using var cmd = db.Command("SELECT correlation_msg_id FROM tr_msg_in WHERE id = @id");
-			cmd.Parameters.AddWithValue("id", reply.DbId);
-			linked = cmd.ExecuteScalar();
-		});
-		Assert.True(result.IsOk, result.ToString());
-		Assert.Equal<object>(request.DbId, linked);
+		Assert.Equal<object>(request.DbId, Scalar("SELECT correlation_msg_id FROM tr_msg_in WHERE id = @id", reply.DbId));
 	}
 
 	[Fact]

@@ -1,5 +1,5 @@
-# Sourced by tests/run.sh: starts a throwaway PostgreSQL cluster on a free 4-digit port of
-# 127.0.0.1 (DbConfig takes 4-digit ports), with a role that may create databases, and exports
+# Sourced by tests/run.sh: starts a throwaway PostgreSQL cluster on a free port of
+# 127.0.0.1, with a role that may create databases, and exports
 # PGHOST, PGPORT, PGUSER and PGPASSWORD for it; pg_stop removes it. Unless PGHOST is set already:
 # then that server is used as it is.
 PG_BIN=${PG_BIN:-/usr/lib/postgresql/15/bin}

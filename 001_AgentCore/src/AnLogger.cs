@@ -151,7 +151,8 @@ namespace AgentCore
         {
             if (days > 0)
             {
-                // debug лог (только скользящие файлы)
+                // debug лог (только скользящие файлы); a repeated switch replaces the rule
+                LogManager.Configuration.RemoveRuleByName("debugLog");
                 LogManager.Configuration.AddRule(new LoggingRule("*", LogLevel.Debug, LogLevel.Fatal, new FileTarget
                 {
                     Name = "debugLog",

@@ -86,7 +86,7 @@ public class DbConfig : XmlSerializible<DbConfig>, ICloneable
 	}
     
 	private static bool IsPortCorrect(string port)
-	{ return String.IsNullOrEmpty(port) || (port.Length == 4 && Utils.IsDigits(port)); }
+	{ return String.IsNullOrEmpty(port) || (port.Length <= 5 && Utils.IsDigits(port)); }
 
 	public int GetDebugLogDays()
 	{

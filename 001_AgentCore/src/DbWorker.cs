@@ -1561,9 +1561,9 @@ namespace AgentCore
 				if (qRes.Read())
 				{
 					var source = qRes.GetStringSafe(2);
-					// Deserialize may return null, and the following assignment assumes it does
-					// not.
+					// Deserialize returns null for an empty source: then there is no message.
 					rVal = Message.Deserialize(source);
+					if (rVal == null) return null;
 					rVal.DbId = qRes.GetInt32(0);
 					rVal.NodeId = qRes.GetStringSafe(1);
 				}
@@ -1594,9 +1594,9 @@ namespace AgentCore
 			}
 			else
 			{
-				// File rows are rebuilt only when every attachment is loaded. Otherwise the
-				// existing rows stay.
-				if (message.Files.Length != 0 && message.FilesLoaded == message.Files.Length)
+				// File rows are rebuilt whenever files are saved below, so a file saved before
+				// gets no second row.
+				if (message.FilesLoaded > 0)
 				{
 					DeleteMessageFiles(dbCaller, message.DbId, message.IsInbox);
 				}

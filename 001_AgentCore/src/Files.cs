@@ -49,8 +49,7 @@ namespace AgentCore
 
             if (!String.IsNullOrEmpty(findGuid) && !Utils.IsGuid(findGuid))
             {
-                // Throws when any file in the list has a null Name.
-                var sign = Array.Find(files, f => f.Name.Equals(SignedFile));
+                var sign = Array.Find(files, f => SignedFile.Equals(f.Name));
                 findGuid = sign?.Id;
             }
 

@@ -36,6 +36,7 @@ public class MessageRule : DbObject, ICloneable
 
     // кэш для шаблонов файлов
     private string[] fileMasks;
+    private string fileMasksFilter; // the filter text fileMasks were split from
 
     public string IoTypeStr
     {
@@ -200,8 +201,11 @@ public class MessageRule : DbObject, ICloneable
     {
         // A null, empty or "*" filter matches even a message without files.
         if (IsAnyValue(filter)) return true;
-        if (fileMasks == null)
+        if (fileMasks == null || filter != fileMasksFilter)
+        {
              fileMasks = filter.ToLower().Split(MessageRule.FileMaskSeparators, StringSplitOptions.RemoveEmptyEntries);
+             fileMasksFilter = filter;
+        }
 
         foreach (Files file in messageFiles)
         {
