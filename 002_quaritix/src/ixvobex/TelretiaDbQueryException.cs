@@ -8,11 +8,10 @@ namespace ixvobex {
 	/// </summary>
 	class TelretiaDbQueryException : TelretiaDbException {
 		/// <summary>
-		/// The base constructor already marks the database off; the messages set below replace the
-		/// ones built from ex.Message.
+		/// The base constructor marks the database off; the messages set below are flushed once.
 		/// </summary>
 		public TelretiaDbQueryException( string q_str, PsDb db, System.Exception ex ) :
-		base ( true, ex.Message, "" ) {
+		base ( true ) {
 			
 			//получим код ошибки
 			string err_str = "";

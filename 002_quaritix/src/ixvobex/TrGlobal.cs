@@ -74,9 +74,7 @@ namespace ixvobex {
 				foreach( string line in File.ReadAllLines( path ) ) {
 					if( line.Trim() == "" ) continue;
 					if( !DateTime.TryParseExact( line.Trim(), Utils.DateFormatSql, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date ) ) {
-						string err = "Неверная дата в рабочем календаре '" + path + "': '" + line + "'";
-						AnLogger.Error( true, err );
-						throw new Exception( err );
+						throw new Exception( "Неверная дата в рабочем календаре '" + path + "': '" + line + "'" );
 					}
 					dates.Add( date );
 				}

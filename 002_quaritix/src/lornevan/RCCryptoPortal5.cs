@@ -99,10 +99,8 @@ namespace lornevan
             fsOutFile.Close();
             fsOutFile = null;
           }
-          // The input is deleted before the move, so a failure in File.Move loses the source and
-          // the catch then deletes the result too.
-          File.Delete(inFileName);
-          File.Move(outFileName, inFileName);
+          // The source is replaced only by a whole copy of the result, so a failed move keeps it.
+          file_utils.safely_move_file(outFileName, inFileName);
         }
       }
       catch (Exception e)

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.ServiceProcess;
 
+using AgentCore;
 using ixvobex;
 
 namespace quaritix
@@ -44,9 +45,9 @@ namespace quaritix
         }
 
       }
-      catch (Exception)
+      catch (Exception ex)
       {
-
+        AnLogger.Error(true, "Ошибка запуска службы: " + Result.GetFullMessage(ex));
       }
       // Marks the worker as already ended so OnStop, which runs from Stop, does not wait in its
       // loop.
