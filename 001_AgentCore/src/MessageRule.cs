@@ -209,7 +209,7 @@ public class MessageRule : DbObject, ICloneable
 
         foreach (Files file in messageFiles)
         {
-            string name = file.Name.ToLower();
+            string name = file.Name?.ToLower() ?? ""; // a file with no name matches no named mask
             if (fileMasks.Any(fileMask => PatternMatcher.StrictMatchPattern(fileMask, name))) return true;
         }
         return false;
