@@ -1560,12 +1560,8 @@ namespace AgentCore
 				using IDataReader qRes = cmd.ExecuteReader();
 				if (qRes.Read())
 				{
-					var source = qRes.GetStringSafe(2);
-					// Deserialize returns null for an empty source: then there is no message.
-					rVal = Message.Deserialize(source);
-					if (rVal == null) return null;
-					rVal.DbId = qRes.GetInt32(0);
-					rVal.NodeId = qRes.GetStringSafe(1);
+					// Same columns as the list reads: null (logged) when the source gives no message.
+					rVal = GetMessageFromQres(qRes);
 				}
 			}
 			return rVal;

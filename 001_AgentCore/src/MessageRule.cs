@@ -36,7 +36,7 @@ public class MessageRule : DbObject, ICloneable
 
     // кэш для шаблонов файлов
     private string[] fileMasks;
-    private string fileMasksFilter; // the filter text fileMasks were split from
+    private string fileMasksFilter; // the filter text fileMasks were split from; null until the first split
 
     public string IoTypeStr
     {
@@ -201,7 +201,7 @@ public class MessageRule : DbObject, ICloneable
     {
         // A null, empty or "*" filter matches even a message without files.
         if (IsAnyValue(filter)) return true;
-        if (fileMasks == null || filter != fileMasksFilter)
+        if (filter != fileMasksFilter)
         {
              fileMasks = filter.ToLower().Split(MessageRule.FileMaskSeparators, StringSplitOptions.RemoveEmptyEntries);
              fileMasksFilter = filter;
