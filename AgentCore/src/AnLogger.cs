@@ -14,7 +14,7 @@ namespace AgentCore
     /// </summary>
     public static class AnLogger
     {
-        private static readonly NLog.Logger Log = NLog.LogManager.GetLogger("VPBRAgentService");
+        private static readonly NLog.Logger Log = NLog.LogManager.GetLogger(Commons.CServiceName);
 
         private static EventLog _eventLog;
         private static string _baseLogName;
@@ -100,8 +100,8 @@ namespace AgentCore
         {
             if (_eventLog != null) return;
 
-            InitializeEventLog("VPBRAgentService");
-            ConfigureNLog("VPBRAgent", logFolder);
+            InitializeEventLog(Commons.CServiceName);
+            ConfigureNLog(Commons.AppNameService, logFolder);
         }
 
         /// <summary>

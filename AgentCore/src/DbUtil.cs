@@ -737,7 +737,7 @@ ALTER TABLE public.tr_msg_out ADD COLUMN IF NOT EXISTS tran_status_files_ind sma
             }
 
             // сохраняем новую версию
-            DbWorker.SaveParameter("db_version", gv_CurVer.ToString(), out result);
+            DbWorker.SaveParameter(Params.DbVersion, gv_CurVer.ToString(), out result);
 
             // If saving fails, the schema is already upgraded but the stored version is not. A
             // rerun then repeats every step from fromDbVersion.

@@ -127,7 +127,7 @@ namespace AgentCore
 			var dbCaller = new DbCaller();
 			dbCaller.Process(out result, call =>
 			{
-				var strVal = GetParameter(dbCaller, "db_version");
+				var strVal = GetParameter(dbCaller, Params.DbVersion);
 				// int.Parse is reached only for a non-empty, all-digit string. A digit string too
 				// long for int will still throw, and that error is reported through result.
 				if (!string.IsNullOrEmpty(strVal) && Utils.IsDigits(strVal))

@@ -82,7 +82,7 @@ namespace AgentCore
         [XmlIgnore]
         public string LastReceiptStr
         {
-            get { return $"{StatusStrRus} {Utils.Date2Str(UpdatedDate, "dd.MM.yyyy HH:mm:ss")}"; }
+            get { return $"{StatusStrRus} {Utils.Date2Str(UpdatedDate, Utils.DateFormatFull)}"; }
         }
 
         [JsonIgnore]

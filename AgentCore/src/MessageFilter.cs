@@ -95,10 +95,10 @@ public class MessageFilter : XmlSerializible<MessageFilter>, ICloneable
             builder.Append("&Task=" + Task);
 
         if (MinDateTime != null)
-            builder.Append("&MinDateTime=" + Utils.Date2UniDateStr(MinDateTime, "yyyy-MM-dd HH:mm:ss"));
+            builder.Append("&MinDateTime=" + Utils.Date2UniDateStr(MinDateTime, Utils.DateFormatLongSql));
 
         if (MaxDateTime != null)
-            builder.Append("&MaxDateTime=" + Utils.Date2UniDateStr(MaxDateTime, "yyyy-MM-dd HH:mm:ss"));
+            builder.Append("&MaxDateTime=" + Utils.Date2UniDateStr(MaxDateTime, Utils.DateFormatLongSql));
 
         if (MinSize != null)
             builder.Append("&MinSize=" + MinSize.ToString());

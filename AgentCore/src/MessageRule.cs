@@ -127,9 +127,9 @@ public class MessageRule : DbObject, ICloneable
 
         string result = Utils.ReplaceIgnoreCase(path, "%TASK%", message.TaskName);
         result = Utils.ReplaceIgnoreCase(result, "%DATE%", Utils.Date2ShortStr(message.CreationDate));
-        result = Utils.ReplaceIgnoreCase(result, "%TIME%", Utils.Date2Str(message.CreationDate, "HH-mm-ss"));
+        result = Utils.ReplaceIgnoreCase(result, "%TIME%", Utils.Date2Str(message.CreationDate, Utils.TimeFormatDash));
         result = Utils.ReplaceIgnoreCase(result, "%CDATE%", Utils.Date2ShortStr(DateTime.Today));
-        result = Utils.ReplaceIgnoreCase(result, "%CTIME%", Utils.Date2Str(DateTime.Now, "HH-mm-ss"));
+        result = Utils.ReplaceIgnoreCase(result, "%CTIME%", Utils.Date2Str(DateTime.Now, Utils.TimeFormatDash));
         // Invalid file-name characters in the subject become '_'. An empty subject becomes "без
         // названия".
         return Utils.ReplaceIgnoreCase(result, "%SUBJ%", AdoptString(message.Title, "без названия"));

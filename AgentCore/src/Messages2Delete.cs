@@ -36,8 +36,8 @@ public class Messages2Delete : XmlSerializible<Messages2Delete>
             builder.Append("MsgIds='" + MsgIds + "', ");
         }
 
-        builder.Append("DateFrom='" + Utils.Date2Str(DateFrom, "dd.MM.yyyy HH:mm:ss") + "', ");
-        builder.Append("DateTo='" + Utils.Date2Str(DateTo, "dd.MM.yyyy HH:mm:ss") + "', ");
+        builder.Append("DateFrom='" + Utils.Date2Str(DateFrom, Utils.DateFormatFull) + "', ");
+        builder.Append("DateTo='" + Utils.Date2Str(DateTo, Utils.DateFormatFull) + "', ");
 
         builder.Append("DeleteFiles=" + Utils.Bool2Str(DeleteFiles) + ", ");
         builder.Append("DeleteFromPortal=" + Utils.Bool2Str(DeleteFromPortal));

@@ -14,7 +14,7 @@ public class PortalConfig : XmlSerializible<PortalConfig>, ICloneable
     public string NodeId;
 
     // адрес веб-сервиса
-    public string Url = "https://portal5.cbr.ru/back/rapi2";
+    public string Url = Commons.PortalUrl;
 
     // имя(логин) участника обмена - оно же Общее имя из сертификата
     public string Username;
@@ -56,7 +56,7 @@ public class PortalConfig : XmlSerializible<PortalConfig>, ICloneable
     public bool ReceiveOutBox;
 
     // список REST-методов для получения справочников, отделенных ;
-    public string DictonariesList = "Справочник адресатов 2 уровня;Справочник адресатов 3 уровня;Справочник Тематики 1 уровня;Рубрики САДД для формы";
+    public string DictonariesList = Commons.DictonariesDefaultList;
 
     // необходимо обновить справочники 
     public bool DictonariesUpdate;
@@ -81,10 +81,10 @@ public class PortalConfig : XmlSerializible<PortalConfig>, ICloneable
     public int ReceiptCheckDepthDays => (ReceiptCheckDepthHours+23)/24;
 
     [XmlIgnore]
-    public bool IsTest => Utils.EqualsIgnoreCase("https://portal5test.cbr.ru/back/rapi2", Url);
+    public bool IsTest => Utils.EqualsIgnoreCase(Commons.PortalTestUrl, Url);
 
     [XmlIgnore]
-    public bool IsMain => Utils.EqualsIgnoreCase("https://portal5.cbr.ru/back/rapi2", Url);
+    public bool IsMain => Utils.EqualsIgnoreCase(Commons.PortalUrl, Url);
 
     // для проверки значений в методе сервиса Обновить()- имеет смысл проверять только
     // введенные значения, в противном случае для проверки лицензии на сервере будут использоваться
@@ -112,7 +112,7 @@ public class PortalConfig : XmlSerializible<PortalConfig>, ICloneable
         if (!Utils.IsNodeIdChars(NodeId))
             throw new RctException(ErrorCode.User, "Название может содержать латинские буквы, цифры, подчеркивание");
 
-        if (!Utils.EqualsIgnoreCase("https://portal5test.cbr.ru/back/rapi2", Url) && !Utils.EqualsIgnoreCase("https://portal5.cbr.ru/back/rapi2", Url))
+        if (!Utils.EqualsIgnoreCase(Commons.PortalTestUrl, Url) && !Utils.EqualsIgnoreCase(Commons.PortalUrl, Url))
             throw new RctException(ErrorCode.User, "Адрес подключения должен быть 'https://portal5.cbr.ru/back/rapi2' или 'https://portal5test.cbr.ru/back/rapi2'");
         Utils.CheckParamEmpty(Url, "Не задан адрес подключения к Portal5");
 		
@@ -194,7 +194,7 @@ public class PortalConfig : XmlSerializible<PortalConfig>, ICloneable
                    "прием:" + Utils.Bool2Str(ReceiveActive) + ", " +
                    "проверка квоты:" + Utils.Bool2Str(QuotaCheck) + ", " +
                    "обновление справочников:" + Utils.Bool2Str(DictonariesUpdate) + ", " +
-                   "время посл. приема:" + Utils.Date2Str(LastRecvTime, "dd.MM.yyyy HH:mm:ss");
+                   "время посл. приема:" + Utils.Date2Str(LastRecvTime, Utils.DateFormatFull);
         }
     }
 
@@ -245,7 +245,7 @@ public class PortalConfig : XmlSerializible<PortalConfig>, ICloneable
         {
             if (!HasUnathorized) return "Нет ошибки авторизации.";
             return string.Format("Произошла ошибка авторизации, счетчик = {0}. ", unathorizedCount) +
-                   $"Переход в состояние ожидания до {Utils.Date2Str(UnathorizedTime, "dd.MM.yyyy HH:mm:ss")}";
+                   $"Переход в состояние ожидания до {Utils.Date2Str(UnathorizedTime, Utils.DateFormatFull)}";
         }
     }
 
