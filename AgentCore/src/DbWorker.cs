@@ -1375,7 +1375,6 @@ namespace AgentCore
             List<Message> msgs = new List<Message> { message };
 
             Message root = message;
-            Message parentMsg;
 
             // The chain is followed upward. Each parent lives in the opposite-direction table.
             while (!string.IsNullOrEmpty(root.CorrelationId))
@@ -1390,10 +1389,8 @@ namespace AgentCore
                     parent.Type = root.IsInbox ? MessageType.outbox.ToString() : MessageType.inbox.ToString();
                 }
 
-                parentMsg = parent;
-
-                msgs.Add(parentMsg);
-                root = parentMsg;
+                msgs.Add(parent);
+                root = parent;
             }
 
             // Descendants are collected from each message of the walk up: the given one, its parents and the topmost.
@@ -1768,7 +1765,6 @@ namespace AgentCore
 			// When called inside an outer transaction, for example from SaveMessage or
 			// SavePortalConfig, no transaction of its own is opened or committed.
 			var callerInTransaction = dbCaller.InTransaction();
-			var isNew = request.IsNew;
 			if (!callerInTransaction)
 			{
 				dbCaller.BeginTransaction("");

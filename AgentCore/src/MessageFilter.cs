@@ -53,8 +53,8 @@ public class MessageFilter : XmlSerializible<MessageFilter>, ICloneable
     /// </summary>
     private void RoundUpDates()
     {
-        MaxDateTime = MaxDateTime !=null ? Utils.RoundUp(MaxDateTime.Value, TimeSpan.FromMinutes(1)): (DateTime?)null;
-        MinDateTime = MinDateTime != null ? Utils.RoundDown(MinDateTime.Value, TimeSpan.FromMinutes(1)) : (DateTime?)null;
+        MaxDateTime = MaxDateTime !=null ? Utils.RoundUp(MaxDateTime.Value, TimeSpan.FromMinutes(1)): null;
+        MinDateTime = MinDateTime != null ? Utils.RoundDown(MinDateTime.Value, TimeSpan.FromMinutes(1)) : null;
     }
 
     /// <summary>

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 
-using AgentCore;
-
 /// <summary>
 /// Правило обработки для отдельного сообщения
 /// </summary>
@@ -149,7 +147,7 @@ public class MessageRule : DbObject, ICloneable
         foreach(string cp in copyPaths.Split(FileMaskSeparators, StringSplitOptions.RemoveEmptyEntries))
         {
             string path = FillPathPatterns(cp, message);
-            list.Add(addMessageId ? System.IO.Path.Combine(path, message.Id) : path);
+            list.Add(addMessageId ? Path.Combine(path, message.Id) : path);
         }
         return list;
 
@@ -203,7 +201,7 @@ public class MessageRule : DbObject, ICloneable
         if (IsAnyValue(filter)) return true;
         if (filter != fileMasksFilter)
         {
-             fileMasks = filter.ToLower().Split(MessageRule.FileMaskSeparators, StringSplitOptions.RemoveEmptyEntries);
+             fileMasks = filter.ToLower().Split(FileMaskSeparators, StringSplitOptions.RemoveEmptyEntries);
              fileMasksFilter = filter;
         }
 
@@ -237,7 +235,7 @@ public class MessageRule : DbObject, ICloneable
     /// </summary>
     public object Clone()
     {
-        return (object)MemberwiseClone(); // Поверхностная копия
+        return MemberwiseClone(); // Поверхностная копия
     }
 }
 

@@ -68,7 +68,7 @@ public class MessagesSqlFilter : SqlFilter
         // DateTo is inclusive of its day: one day is added and compared with '<', so a DateTo at
         // midnight covers that whole day.
         if (DateTo != null)
-            AppendWithAnd("date_msg < '" + Date2UtcSqlStr(DateTo == null ? DateTo : DateTo.Value.AddDays(1))  + "'");
+            AppendWithAnd("date_msg < '" + Date2UtcSqlStr(DateTo?.AddDays(1))  + "'");
 
         if (RequestReceipt != null)
             AppendWithAnd("request_receipt = " + Bool2SqlStr(RequestReceipt));

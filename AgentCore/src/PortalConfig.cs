@@ -160,7 +160,7 @@ public class PortalConfig : XmlSerializible<PortalConfig>, ICloneable
 
     public object Clone()
     {
-        return (object)MemberwiseClone(); // Поверхностная копия
+        return MemberwiseClone(); // Поверхностная копия
     }
 
     public override string ToString()
