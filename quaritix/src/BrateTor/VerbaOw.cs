@@ -285,9 +285,9 @@ namespace BrateTor
       {
         // File.Delete does not throw when the file is absent, so only a locked or protected file
         // reaches the catch.
-        System.IO.File.Delete(fileOut);
+        File.Delete(fileOut);
       }
-      catch (System.SystemException)
+      catch (SystemException)
       {
         // Local code outside the library's range; VerbaErrText has text for it.
         return 9001;
@@ -475,7 +475,6 @@ namespace BrateTor
         case 1006:
           s = "КА неверен.";
           break;
-        // 0x1001 is 4097.
         case 0x1001:
           s = "Устройство не подключено или занято";
           break;

@@ -7,7 +7,7 @@ namespace ixvobex {
 		base( "Ошибка выполнения запроса к БД: " + _short_mess, _long_mess, true, true ) {
 			// Marking the database off happens before the error is recorded, so a true flag always
 			// leaves the database marked unavailable.
-			if( reset_s ) ixvobex.TrGlobal.app_stater.set_db_off();
+			if( reset_s ) TrGlobal.app_stater.set_db_off();
 			flush(); 
 		}
 		
@@ -16,7 +16,7 @@ namespace ixvobex {
 		/// No flush here; a subclass must set its messages and call flush itself.
 		/// </summary>
 		protected TelretiaDbException( bool reset_s ) : base( "", "", true, true ) {
-			if( reset_s ) ixvobex.TrGlobal.app_stater.set_db_off();
+			if( reset_s ) TrGlobal.app_stater.set_db_off();
 		}
 		
 	}

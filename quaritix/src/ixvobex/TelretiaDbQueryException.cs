@@ -14,9 +14,7 @@ namespace ixvobex {
 		base ( true ) {
 			
 			//получим код ошибки
-			string err_str = "";
-			
-				err_str = sql_utils.get_err_string_by_exc( ex );
+				string err_str = sql_utils.get_err_string_by_exc( ex );
 				// An empty code string means no error code was extracted, so the detailed message
 				// leaves out the code line.
 				if( err_str != "" ) {

@@ -26,7 +26,7 @@ namespace lornevan
         // truncated while it is read.
         if (inFileName == outFileName)
         {
-          outFileName = System.IO.Path.GetTempFileName();
+          outFileName = Path.GetTempFileName();
           b_clone_files = true;
         }
         fsInFile = File.Open(inFileName, FileMode.Open);
@@ -73,7 +73,7 @@ namespace lornevan
         bool inp_is_outp = false;
         if (inFileName == outFileName)
         {
-          outFileName = System.IO.Path.GetTempFileName();
+          outFileName = Path.GetTempFileName();
           inp_is_outp = true;
         }
 

@@ -14,15 +14,14 @@ namespace quaritix
   /// </summary>
   public class TestSrvThread
   {
-    private System.Diagnostics.EventLog e_log = new System.Diagnostics.EventLog();
+    private EventLog e_log = new EventLog();
     public ServiceRColl pServiceEntry;
     public bool to_stop;
     public void start()
     {
       to_stop = false;
-      Thread loopThread;
       // Foreground thread, so it keeps the process alive until it returns.
-      loopThread = new Thread(th_main);
+      Thread loopThread = new Thread(th_main);
       loopThread.Start();
     }
     public void th_main()
@@ -34,11 +33,10 @@ namespace quaritix
         EventLog.CreateEventSource("RCollector", "ServiceLog");
       }
       e_log.Source = "RCollector";
-      int i;
-      for (i = 0; i < 50; i++)
+      for (int i = 0; i < 50; i++)
       {
         e_log.WriteEntry("сервис работает " + i.ToString());
-        System.Threading.Thread.Sleep(1000);
+        Thread.Sleep(1000);
         // The flag is read once per second, so a stop request can take up to about one second to
         // take effect.
         if (to_stop)
